@@ -48,7 +48,7 @@ namespace Interp
       // calls in the freedom script...
       call_verifs = new ArrayList();
 
-      while (!tz.AtEOF())
+      while (!tz.GetLastToken().type.Equals("EOF"))
       {
         CompileStatement(tz);
       }
@@ -516,7 +516,7 @@ namespace Interp
 
     bool IsEndKeyword(string keyword)
     {
-      if (keyword.Equals("endif") || keyword.Equals("endfor") || keyword.Equals("endsub") || keyword.Equals("endwhile"))
+      if (keyword.Equals("endif") || keyword.Equals("endfor") || keyword.Equals("endsub") || keyword.Equals("endwhile") || keyword.Equals("End Of File"))
         return true;
       else
         return false;

@@ -154,6 +154,8 @@ public class InterpreterTests
               "expected \"endfor\" to close the for statement at line 1, column 1\n(but got \"endsub\" instead at line 2, column 1)")]
   [InlineData("sub f()\n  x = 1\nendif\n",
               "expected \"endsub\" to close the SUB statement at line 1, column 1\n(but got \"endif\" instead at line 3, column 1)")]
+  [InlineData("x = 1\nif x > 0 then\n  x = 2\n",
+              "expected \"endif\" to close the if statement at line 2, column 1\n(but got \"End Of File\" instead at line 4, column 1)")]
   [InlineData("x = len(\"a\", \"b\")\n",
               "called subroutine len with 2 parameters on line 1, column 5 (but this subroutine needs 1 parameters)")]
   [InlineData("f(1, 2)\nsub f(a)\nendsub\n",
@@ -169,7 +171,7 @@ public class InterpreterTests
   [InlineData("x = \"ab\ncd\"\n", "newline inside a string on line 1, column 8")]
   [InlineData("x = 1\nprint x\n", "missing \"(\" on line 2, column 7 ?")]
   [InlineData("x = len + 1\n", "missing \"(\" on line 1, column 9 ?")]
-  [InlineData("x = 1\nprint(x))\ny = 2\n", "extra \")\" on line 2, column 9")]
+  [InlineData("x = 1\nprint(x))\n", "extra \")\" on line 2, column 9")]
   [InlineData("x = 1\ny 2\n", "unknown statement at line 2, column 1 (maybe missing \"(\" ?)")]
   [InlineData("print(1 2)\n", "expected comma or \")\" at line 1, column 9 (maybe missing \"(\" ?)")]
   [InlineData("x = (1 + 2\ny = 1\n", "expected \")\", but got \"y\" on line 2, column 1")]
