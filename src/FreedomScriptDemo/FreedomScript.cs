@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Collections;
+using System.Globalization;
 
 namespace Interp
 {
@@ -187,6 +188,10 @@ internal class Tokenizer {
                 // we can't put a string across two lines
                 if (c == '\n') {
                     throw new SyntaxError("newline inside a string on line " +
+                        line + ", column " + col);
+                }
+                else if (c == -1) {
+                    throw new SyntaxError("end of file inside a string on line " +
                         line + ", column " + col);
                 }
                 // translate the escape chars..
@@ -954,13 +959,13 @@ public class Interpreter {
             double d1, d2;
 
             try {
-                d1 = double.Parse(v2.content);
+                d1 = double.Parse(v2.content, CultureInfo.InvariantCulture);
             }
             catch (FormatException) {
                 d1 = 0.0;
             }
             try {
-                d2 = double.Parse(v1.content);
+                d2 = double.Parse(v1.content, CultureInfo.InvariantCulture);
             }
             catch (FormatException) {
                 d2 = 0.0;
@@ -1098,7 +1103,7 @@ public class Interpreter {
 
                 case "/":
                     op_result = d1 / d2;
-                    if (Double.IsInfinity(op_result)) {
+                    if (d2 == 0.0) {
                         throw new RuntimeError("division by zero at line " + opcode.line + ", column " + opcode.col);
                     }
                     break;
@@ -1144,10 +1149,10 @@ public class Interpreter {
 
             // if this is an integer resulting operation, then chop the decimal point off
             if (noDecimalsCouldBePresent) {
-                res.content = ((int) op_result).ToString();
+                res.content = ((int) op_result).ToString(CultureInfo.InvariantCulture);
             }
             else {
-                res.content = op_result.ToString();
+                res.content = op_result.ToString(CultureInfo.InvariantCulture);
             }
             program_stack.Push(res);
         }
@@ -1180,7 +1185,7 @@ private int Demolimit = 6;	//limit to number of user subroutines, including buil
     //
 
     public static bool IsTrue(double v) {
-        Value tmp = new Value(Types.DOUBLE, v.ToString());
+        Value tmp = new Value(Types.DOUBLE, v.ToString(CultureInfo.InvariantCulture));
 
         return IsTrue(tmp);
     }
@@ -1192,7 +1197,7 @@ private int Demolimit = 6;	//limit to number of user subroutines, including buil
         }
         // non-strings that are 0 are false
         else if (v.type != Types.STRING) {
-            double intval = Double.Parse(v.content);
+            double intval = Double.Parse(v.content, CultureInfo.InvariantCulture);
             if (Math.Abs(intval) <= double.Epsilon) {
                 return false;
             }

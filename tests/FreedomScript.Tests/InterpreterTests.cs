@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Interp;
 using Xunit;
@@ -100,6 +101,19 @@ public class InterpreterTests
     Assert.Equal(new[] { "INT:3", "INT:1", "DOUBLE:8", "DOUBLE:3.5", "INT:-11", "STRING:ab1",
                          "DOUBLE:1", "INT:1", "DOUBLE:3.5", "INT:0" },
                  Globals(interp, "a", "b", "c", "d", "e", "f", "g", "h", "i", "j"));
+
+    // numbers read and write the same under a host culture with a decimal comma
+    CultureInfo culture = CultureInfo.CurrentCulture;
+    CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+    try
+    {
+      interp = Run("a = 3.5 + 1\nb = (1 - 3) * 1.5\nc = not 0.5\n");
+    }
+    finally
+    {
+      CultureInfo.CurrentCulture = culture;
+    }
+    Assert.Equal(new[] { "DOUBLE:4.5", "DOUBLE:-3", "DOUBLE:" }, Globals(interp, "a", "b", "c"));
   }
 
   [Fact]
@@ -169,6 +183,7 @@ public class InterpreterTests
   [InlineData("sub f()\n  sub g()\n  endsub\nendsub\n",
               "can not define a SUB inside another SUB (current SUB was started on line 1, column 1)")]
   [InlineData("x = \"ab\ncd\"\n", "newline inside a string on line 1, column 8")]
+  [InlineData("x = \"ab", "end of file inside a string on line 1, column 8")]
   [InlineData("x = 1\nprint x\n", "missing \"(\" on line 2, column 7 ?")]
   [InlineData("x = len + 1\n", "missing \"(\" on line 1, column 9 ?")]
   [InlineData("x = 1\nprint(x))\n", "extra \")\" on line 2, column 9")]
@@ -186,6 +201,7 @@ public class InterpreterTests
   [InlineData("x = y\n", "undefined variable y (at line 1, column 5)")]
   [InlineData("sub f()\n  return y\nendsub\nx = f()\n", "undefined variable y (at line 2, column 10)")]
   [InlineData("x = 1 / 0\n", "division by zero at line 1, column 9")]
+  [InlineData("x = 0 / 0\n", "division by zero at line 1, column 9")]
   [InlineData("x = 1 div 0\n", "division by zero at line 1, column 11")]
   [InlineData("x = 5 mod 0\n", "division by zero at line 1, column 11")]
   [InlineData("x = substr(\"abc\", \"q\", 1)\n", "runtime error in SUB substr on line 1, column 5\ninvalid position value q")]
