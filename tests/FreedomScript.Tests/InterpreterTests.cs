@@ -107,13 +107,14 @@ public class InterpreterTests
     CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
     try
     {
-      interp = Run("a = 3.5 + 1\nb = (1 - 3) * 1.5\nc = not 0.5\n");
+      interp = Run("a = 3.5 + 1\nb = (1 - 3) * 1.5\nc = not 0.5\nd = -0.5 and 1\n");
     }
     finally
     {
       CultureInfo.CurrentCulture = culture;
     }
-    Assert.Equal(new[] { "DOUBLE:4.5", "DOUBLE:-3", "DOUBLE:" }, Globals(interp, "a", "b", "c"));
+    Assert.Equal(new[] { "DOUBLE:4.5", "DOUBLE:-3", "DOUBLE:", "DOUBLE:1" },
+                 Globals(interp, "a", "b", "c", "d"));
   }
 
   [Fact]
