@@ -700,19 +700,19 @@ public class Interpreter {
         }
 
         Subroutine sub;
-        bool used_sub;
+        bool user_sub;
 
         if (subroutines.ContainsKey(name)) {
-            used_sub = false;
+            user_sub = false;
             sub = (Subroutine) subroutines[name];
         }
         else {
-            used_sub = true;
+            user_sub = true;
             sub = (Subroutine) user_subroutines[name];
         }
 
         if (sub.num_parameters != num_params) {
-            if (used_sub) {
+            if (user_sub) {
                 throw new SyntaxError("called subroutine " + name +
                     " with " + num_params + " parameters on line " + call_line + ", column " +
                     call_col + " (but this subroutine needs " + sub.num_parameters +
