@@ -1175,9 +1175,7 @@ private int Demolimit = 6;	//limit to number of user subroutines, including buil
             args[i] = (Value) program_stack.Pop();
         }
 
-        Value returnVal = sub.Execute(args, vars);
-
-        return returnVal;
+        return sub.Execute(args, vars);
     }
 
     //
@@ -1185,9 +1183,7 @@ private int Demolimit = 6;	//limit to number of user subroutines, including buil
     //
 
     public static bool IsTrue(double v) {
-        Value tmp = new Value(Types.DOUBLE, v.ToString(CultureInfo.InvariantCulture));
-
-        return IsTrue(tmp);
+        return IsTrue(new Value(Types.DOUBLE, v.ToString(CultureInfo.InvariantCulture)));
     }
     
     public static bool IsTrue(Value v) {

@@ -168,8 +168,6 @@ namespace Interp
       }
 
       string id = t.content;
-      Token it = t; // id's token
-      int idline = t.line, idcol = t.col;
 
       tz.NextToken();
       t = tz.GetLastToken();
@@ -189,7 +187,7 @@ namespace Interp
       }
       else if (t.content.Equals("("))
       {
-        CompileCall(tz, id, idline, idcol);
+        CompileCall(tz, id, line, col);
       }
       else
       {
@@ -203,7 +201,7 @@ namespace Interp
       }
 
       // done with the statement, so suspend execution
-      Emit(new Opcode(Opcodes.TRAP, it.line, it.col));
+      Emit(new Opcode(Opcodes.TRAP, line, col));
     }
 
     void CompileCall(Tokenizer tz, string sub_name, int call_line, int call_col)
@@ -362,7 +360,6 @@ namespace Interp
       EmitLabel("@lbl" + beginl);
 
       // ... expression (signed boolean value)
-      start_token = tz.GetLastToken();
       CompileExpression(tz);
 
       start_token = tz.GetLastToken();
@@ -553,7 +550,6 @@ namespace Interp
       Match(tz,"if");
 
       // .. expression (signed boolean value)
-      start_token = tz.GetLastToken();
       CompileExpression(tz);
 
       // suspend before the condition, so we know which statement
